@@ -127,7 +127,7 @@ namespace VetLogger
                 {
                     // Without an entry assembly, the log name comes from the last folder of the
                     // base directory, e.g. C:\Apps\Tool\ gives a log named "Tool.log".
-                    pathToLogging = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory).FullName;
+                    pathToLogging = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
                     pathIdentifier = AppDomain.CurrentDomain.BaseDirectory;
                 }               
 
