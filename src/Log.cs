@@ -114,13 +114,13 @@ namespace VetLogger
                 }              
 
                 // Get the location of the entry assembly
-                var entryAssemby = Assembly.GetEntryAssembly();
+                var entryAssembly = Assembly.GetEntryAssembly();
 
                 string pathToLogging;
                 string pathIdentifier;
-                if (entryAssemby != null)
+                if (entryAssembly != null)
                 {
-                    pathToLogging = entryAssemby.Location;
+                    pathToLogging = entryAssembly.Location;
                     pathIdentifier = Path.GetDirectoryName(pathToLogging);
                 }                    
                 else
