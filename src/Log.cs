@@ -116,19 +116,19 @@ namespace VetLogger
                 // Get the location of the entry assembly
                 var entryAssembly = Assembly.GetEntryAssembly();
 
-                string pathToLogging;
-                string pathIdentifier;
+                string programPath;
+                string programDirectory;
                 if (entryAssembly != null)
                 {
-                    pathToLogging = entryAssembly.Location;
-                    pathIdentifier = Path.GetDirectoryName(pathToLogging);
+                    programPath = entryAssembly.Location;
+                    programDirectory = Path.GetDirectoryName(programPath);
                 }                    
                 else
                 {
                     // Without an entry assembly, the log name comes from the last folder of the
                     // base directory, e.g. C:\Apps\Tool\ gives a log named "Tool.log".
-                    pathToLogging = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-                    pathIdentifier = AppDomain.CurrentDomain.BaseDirectory;
+                    programPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+                    programDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 }               
 
                 if(isAdmin)
@@ -143,7 +143,7 @@ namespace VetLogger
                     // application data folder does not exist.
                     if(String.IsNullOrEmpty(LocalDirectory))
                     {
-                        LogDirectory = Path.Combine(pathIdentifier, "log");
+                        LogDirectory = Path.Combine(programDirectory, "log");
                     }
                     else
                     {
@@ -166,7 +166,7 @@ namespace VetLogger
                     suffix = progId.ToString();
                 }
 
-                string basicName = Path.GetFileNameWithoutExtension(pathToLogging) + suffix;
+                string basicName = Path.GetFileNameWithoutExtension(programPath) + suffix;
                 if (logNameWithDate)
                 {
                     // Example: basicName "App7" gives "App7_20240131-142005.log", so each start
@@ -189,7 +189,7 @@ namespace VetLogger
                 log4net.GlobalContext.Properties["LogPath"] = path;
 
                 // Path to the configuration file
-                var configFilePath = Path.Combine(pathIdentifier, "logging.config");
+                var configFilePath = Path.Combine(programDirectory, "logging.config");
 
                 // Configure log4net
                 log4net.Config.XmlConfigurator.Configure(new FileInfo(configFilePath));
