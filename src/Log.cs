@@ -91,7 +91,7 @@ namespace VetLogger
                 // IsSystem is true only for the LocalSystem account, not for any member of the
                 // Administrators group, so only services running as SYSTEM log to the shared
                 // folder.
-                bool isAdmin = WindowsIdentity.GetCurrent().IsSystem;
+                bool isSystem = WindowsIdentity.GetCurrent().IsSystem;
 
                 var localAppD = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var commonAppD = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
@@ -131,7 +131,7 @@ namespace VetLogger
                     programDirectory = AppDomain.CurrentDomain.BaseDirectory;
                 }               
 
-                if(isAdmin)
+                if(isSystem)
                 {
                     // CommonDirectory is empty when the shared folder is missing, and
                     // Directory.CreateDirectory then throws, which the catch below handles.
