@@ -68,10 +68,9 @@ namespace VetLogger
 
         public static string GetVeteraDir(string dir, string veteraName, string company)
         {
-            string returnSt = Path.Combine(
+            return Path.Combine(
                 Path.Combine(dir, company),
                 veteraName);
-            return returnSt;
         }
 
         public static void InitLog(string veteraName, int? progId = null, string company = "SelvaRel")
