@@ -229,9 +229,9 @@ namespace VetLogger
 
         public static void WriteErrStats()
         {
-            string st = String.Format("=> Msg: {0} / Log: {1}", ErrMsgCount, ErrLogCount);
-            Logger.Debug(st);
-            WriteConsole(st);
+            string stats = String.Format("=> Msg: {0} / Log: {1}", ErrMsgCount, ErrLogCount);
+            Logger.Debug(stats);
+            WriteConsole(stats);
         }
 
         public static void Debug(string text)
@@ -284,16 +284,16 @@ namespace VetLogger
         public static void Error(Exception ex)
         {
             // log4net error call
-            string stxt = ex.ToString();
+            string text = ex.ToString();
             if(ex.InnerException != null)
             {
                 // The inner exception is appended again after ToString, which already includes it,
                 // so its text appears twice in the entry.
-                stxt = (stxt + "\n" + ex.InnerException.ToString()).Trim();
+                text = (text + "\n" + ex.InnerException.ToString()).Trim();
             }
-            Logger.Error(stxt);
+            Logger.Error(text);
             ErrLogCount++;
-            WriteConsole(stxt);
+            WriteConsole(text);
         }
 
         private static void WriteConsole(string text)
